@@ -436,7 +436,7 @@ public partial class MainWindow : Window
 
         // Only a disabled one-time schedule needs this check. Disabling, and enabling a recurring
         // schedule, always go through.
-        if (!run.Enabled && run.Type == ScheduleType.Once)
+        if (!run.Enabled && run.Type == ScheduleType.Single)
         {
             // Don't re-enable a one-time schedule that already ran or whose time already passed -
             // passed times are skipped, never run late.
@@ -512,7 +512,7 @@ public partial class MainWindow : Window
                 // A one-time run that is still enabled, has never run and whose time has come is
                 // the only kind skipped here. Missed is set so the UI can tell it apart from a run
                 // that completed.
-                foreach (var run in data.Runs.Where(s => s.Enabled && s.Type == ScheduleType.Once && s.LastRunAt is null
+                foreach (var run in data.Runs.Where(s => s.Enabled && s.Type == ScheduleType.Single && s.LastRunAt is null
                              && s.SingleDateTime is { } dt && dt <= now))
                 {
                     LogScheduleLine(run, $"Skipped the one-time run due {run.SingleDateTime!.Value:ddd MMM d h:mm tt} - the app wasn't open at that time.");
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
                     {
                         schedule.NextRunAt = schedule.NextOccurrenceAfter(DateTime.Now);
                     }
-                    if (schedule.Type == ScheduleType.Once)
+                    if (schedule.Type == ScheduleType.Single)
                     {
                         schedule.Enabled = false;   // one-time schedules only ever run once
                     }
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static bool IsDue(ScheduledBatchRun schedule, DateTime now) => schedule.Type switch
     {
-        ScheduleType.Once => schedule.SingleDateTime is { } dt && schedule.LastRunAt is null && now >= dt,
+        ScheduleType.Single => schedule.SingleDateTime is { } dt && schedule.LastRunAt is null && now >= dt,
         ScheduleType.Daily or ScheduleType.Weekly => schedule.NextRunAt is { } next && now >= next,
         _ => false
     };

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+// The program keeps its state in statics (AppPaths, EnvironmentContext, DemoConfig), so tests run
+// one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ConnectIVRTester.Tests;
+
+internal static class TestSetup
+{
+    /// <summary>What XDG_CONFIG_HOME points at, so AppPaths.AppDataRoot is {ConfigHome}/DialScript.</summary>
+    public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "dialscript-tests-" + Guid.NewGuid().ToString("N"));
+
+    public static readonly string LegacyRoot = Path.Combine(ConfigHome, "CallFlowBench");
+
+    /// <summary>
+    /// Runs before any test touches AppPaths (it is read once). It also lays a legacy data folder,
+    /// as an install from before the rename left it, for the first-run move to find.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void PointAppDataAtTempFolder()
+    {
+        Directory.CreateDirectory(Path.Combine(LegacyRoot, "Production"));
+        File.WriteAllText(Path.Combine(LegacyRoot, "Production", "recordingsettings.json"),
+            JsonString(new { RecordingsFolder = LegacyRoot, Other = LegacyRoot + "Old" }));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+        Environment.SetEnvironmentVariable("DIALSCRIPT_API_URL", null);
+    }
+
+    public static string JsonString(object value) => System.Text.Json.JsonSerializer.Serialize(value);
+
+    /// <summary>A loopback port nothing listens on right now.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>A fresh folder under the test app data root.</summary>
+    public static string NewFolder(string name)
+    {
+        string dir = Path.Combine(ConfigHome, "work", name + "-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+}
