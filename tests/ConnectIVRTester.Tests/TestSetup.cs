@@ -34,6 +34,13 @@ internal static class TestSetup
 
     public static string JsonString(object value) => System.Text.Json.JsonSerializer.Serialize(value);
 
+    /// <summary>Makes a new, empty environment current, so a test's files don't meet another's.</summary>
+    public static string UseNewEnvironment()
+    {
+        EnvironmentContext.Current = "Test-" + Guid.NewGuid().ToString("N")[..8];
+        return EnvironmentContext.Current;
+    }
+
     /// <summary>A loopback port nothing listens on right now.</summary>
     public static int FreePort()
     {
