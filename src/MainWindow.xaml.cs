@@ -384,6 +384,9 @@ public partial class MainWindow : Window
         settings.Environments.Add(dialog.ResultName);
         settings.CurrentEnvironment = dialog.ResultName;
         EnvironmentManager.Save(settings);
+        // Save Script and Save Batch suggest these folders, and SaveNameDialog refuses a missing one.
+        Directory.CreateDirectory(AppPaths.ScriptsDir(dialog.ResultName));
+        Directory.CreateDirectory(AppPaths.BatchDir(dialog.ResultName));
         // The context is set before the combo box refresh and the reset, so both see the new
         // environment.
         EnvironmentContext.Current = dialog.ResultName;
