@@ -44,4 +44,17 @@ public class StartTests
         SampleDataSeeder.SeedIfNeeded();
         Assert.Empty(PhoneBook.Load().Entries);
     }
+
+    [Fact]
+    public void TheLegacyDataFolderIsMovedAndItsSavedPathsRewritten()
+    {
+        // TestSetup laid a legacy folder before anything read AppPaths.
+        string newRoot = Path.Combine(TestSetup.ConfigHome, AppPaths.AppFolderName);
+        Assert.Equal(newRoot, AppPaths.AppDataRoot);
+        Assert.False(Directory.Exists(TestSetup.LegacyRoot));
+
+        string json = File.ReadAllText(Path.Combine(newRoot, "Production", "legacy.json"));
+        Assert.Contains($"\"RecordingsFolder\":\"{newRoot}\"", json);
+        Assert.Contains($"\"Other\":\"{TestSetup.LegacyRoot}Old\"", json);
+    }
 }

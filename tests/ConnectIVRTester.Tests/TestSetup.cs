@@ -26,13 +26,12 @@ internal static class TestSetup
     internal static void PointAppDataAtTempFolder()
     {
         Directory.CreateDirectory(Path.Combine(LegacyRoot, "Production"));
-        File.WriteAllText(Path.Combine(LegacyRoot, "Production", "recordingsettings.json"),
-            JsonString(new { RecordingsFolder = LegacyRoot, Other = LegacyRoot + "Old" }));
+        File.WriteAllText(Path.Combine(LegacyRoot, "Production", "legacy.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { RecordingsFolder = LegacyRoot, Other = LegacyRoot + "Old" }));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         Environment.SetEnvironmentVariable("DIALSCRIPT_API_URL", null);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(ConfigHome, recursive: true);
     }
-
-    public static string JsonString(object value) => System.Text.Json.JsonSerializer.Serialize(value);
 
     /// <summary>Makes a new, empty environment current, so a test's files don't meet another's.</summary>
     public static string UseNewEnvironment()
@@ -49,6 +48,31 @@ internal static class TestSetup
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    /// <summary>
+    /// Starts the demo service stand-in and points the program at it (DIALSCRIPT_API_URL, with the
+    /// given padding around it); disposing stops it and clears the address and the demo key.
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        private readonly HttpListener _listener;
+        public readonly string Url;
+
+        public StandIn(string padding = "")
+        {
+            int port = FreePort();
+            _listener = DemoService.DemoServiceStub.Start(port);
+            Url = $"http://127.0.0.1:{port}";
+            Environment.SetEnvironmentVariable("DIALSCRIPT_API_URL", padding + Url + padding);
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            Environment.SetEnvironmentVariable("DIALSCRIPT_API_URL", null);
+            DemoConfig.ClearKey();
+        }
     }
 
     /// <summary>A fresh folder under the test app data root.</summary>
