@@ -15,7 +15,7 @@ public class WelcomeDialog : Window
 
     public WelcomeDialog()
     {
-        Title = "Welcome to DialScript";
+        Title = "Welcome";
         Width = 460;
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;

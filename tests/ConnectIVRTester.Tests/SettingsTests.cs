@@ -47,7 +47,7 @@ public class SettingsTests
         new LogSettings { LogFilePath = null, LoggingDisabled = true }.Save();
         Assert.Null(LogSettings.Load().EffectiveLogFilePath);
 
-        Assert.Equal(Path.Combine(AppPaths.LogsDir("Production"), "DialScript-log.txt"), new LogSettings().EffectiveLogFilePath);
+        Assert.Equal(LogSettings.DefaultLogFilePath, new LogSettings().EffectiveLogFilePath);
     }
 
     [Fact]

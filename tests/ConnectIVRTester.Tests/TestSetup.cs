@@ -13,8 +13,8 @@ namespace ConnectIVRTester.Tests;
 
 internal static class TestSetup
 {
-    /// <summary>What XDG_CONFIG_HOME points at, so AppPaths.AppDataRoot is {ConfigHome}/DialScript.</summary>
-    public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "dialscript-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>What XDG_CONFIG_HOME points at, so AppPaths.AppDataRoot is {ConfigHome}/{AppPaths.AppFolderName}.</summary>
+    public static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "connectivrtester-tests-" + Guid.NewGuid().ToString("N"));
 
     public static readonly string LegacyRoot = Path.Combine(ConfigHome, "CallFlowBench");
 
