@@ -181,7 +181,7 @@ public partial class MainWindow : Window
         StatusBox.Text = string.Empty;
         BatchStatusBox.Text = string.Empty;
 
-        // LoadConfig attaches OnFirstRender on every call. That handler detaches itself on the
+        // LoadConfig keeps one OnFirstRender subscription. That handler detaches itself on the
         // first ContentRendered, so the welcome or demo key prompt shows only once.
         LoadConfig();
         UpdateCreditsDisplay();
@@ -209,8 +209,9 @@ public partial class MainWindow : Window
 
     private void LoadConfig()
     {
-        // OnFirstRender removes itself when it runs, so any extra subscriptions added by later
-        // resets run at most once and then go away.
+        // Removed before it is added, so repeated resets keep a single subscription. OnFirstRender
+        // removes itself when it runs.
+        base.ContentRendered -= OnFirstRender;
         base.ContentRendered += OnFirstRender;
 
         // With no service URL configured, no key is asked for and usage is not fetched.
@@ -562,11 +563,8 @@ public partial class MainWindow : Window
         if (_schedulerTickRunning) return;
         _schedulerTickRunning = true;
 
-        // The context is switched for each environment while this runs. Other UI handlers that
-        // fire during the awaits will see the environment being processed. The finally block
-        // restores the user's environment.
-        var uiEnvironment = EnvironmentContext.Current;
-
+        // Each environment is set for this flow only while this runs. UI handlers that fire during
+        // the awaits keep the user's environment, and the finally block clears this flow's one.
         try
         {
             var now = DateTime.Now;
@@ -574,7 +572,7 @@ public partial class MainWindow : Window
 
             foreach (var env in environments)
             {
-                EnvironmentContext.Current = env;
+                EnvironmentContext.SetForThisFlow(env);
                 var envSchedules = ScheduledBatchRunsManager.Load();
                 // Materialized into a list before any awaits, so changes made to the schedules
                 // below do not disturb the enumeration.
@@ -600,15 +598,33 @@ public partial class MainWindow : Window
                 }
 
                 // Saved once per environment, after all of its due schedules have run. A crash in
-                // the middle loses the LastRunAt updates for that environment.
-                ScheduledBatchRunsManager.Save(envSchedules);
+                // the middle loses the LastRunAt updates for that environment. The file is read
+                // again and only the run times are copied in, so schedules the user added, deleted
+                // or toggled during the runs are kept.
+                var latest = ScheduledBatchRunsManager.Load();
+                var unstamped = latest.Runs.ToList();
+                foreach (var schedule in dueNow)
+                {
+                    var saved = unstamped.FirstOrDefault(r => r.Name == schedule.Name && r.ScheduleDescription == schedule.ScheduleDescription);
+                    if (saved is null) continue;
+                    unstamped.Remove(saved);
+                    saved.LastRunAt = schedule.LastRunAt;
+                    saved.NextRunAt = schedule.NextRunAt;
+                    if (!schedule.Enabled) saved.Enabled = false;
+                }
+                if (unstamped.Count < latest.Runs.Count) ScheduledBatchRunsManager.Save(latest);
+
+                // The user's list is read again at once, so a change made while later environments
+                // run does not save over these run times.
+                EnvironmentContext.SetForThisFlow(null);
+                LoadSchedules();
             }
         }
         finally
         {
-            // Restoring the environment and clearing the flag in finally keeps one failed tick
-            // from blocking scheduling for good. LoadSchedules then shows the user's environment.
-            EnvironmentContext.Current = uiEnvironment;
+            // Clearing the environment and the flag in finally keeps one failed tick from blocking
+            // scheduling for good. LoadSchedules then shows the user's environment.
+            EnvironmentContext.SetForThisFlow(null);
             _schedulerTickRunning = false;
             LoadSchedules();
         }
@@ -1567,11 +1583,12 @@ public partial class MainWindow : Window
                     continue;
                 }
 
-                // The name is a timestamp accurate to the second. Two recordings from one call
-                // saved within the same second get the same name, and the second write replaces
-                // the first.
+                // The name is a timestamp accurate to the second. A recording saved within the same
+                // second as an existing file gets a numbered name instead of replacing it.
                 var fileName = $"{SanitizeFileName(fileLabel)}_{DateTime.Now:yyyyMMdd_HHmmss}.mp3";
                 var filePath = Path.Combine(recordingsFolder, fileName);
+                for (var n = 2; File.Exists(filePath); n++)
+                    filePath = Path.Combine(recordingsFolder, $"{Path.GetFileNameWithoutExtension(fileName)}_{n}.mp3");
 
                 // The recording only ever gets deleted from Twilio after a confirmed local copy of the exact same size.
                 // If the save fails in any way, the call's recordings stay untouched in Twilio - recoverable -
@@ -2161,7 +2178,7 @@ public partial class MainWindow : Window
 
             // A script with no phone number, or one not exactly 10 digits, is skipped here instead
             // of being sent to the service.
-            if (!Regex.IsMatch(script.PhoneNumber, "^[0-9]{10}$"))
+            if (!Regex.IsMatch(script.PhoneNumber ?? string.Empty, "^[0-9]{10}$"))
             {
                 log($"{tag}: invalid or missing phone number in script. Skipping.");
                 result.Problems.Add($"{scriptRef.Name}: invalid or missing phone number.");

@@ -46,7 +46,9 @@ public class EnvironmentTests
                 var defaults = EnvironmentManager.Load();
                 Assert.Equal(new[] { "Production", "Development", "Integration" }, defaults.Environments);
                 Assert.Equal("Production", defaults.CurrentEnvironment);
-                Assert.Contains("Integration", File.ReadAllText(path));
+                // A missing or empty file is replaced by the defaults; an unreadable one is kept.
+                if (content == "{ not json") Assert.Equal(content, File.ReadAllText(path));
+                else Assert.Contains("Integration", File.ReadAllText(path));
             }
 
             // As AddEnvironment_Click: add the name, make it current, save.
