@@ -296,19 +296,19 @@ public static class RecordingTranscriber
         const int minFrames = 8;                // 160ms, ignore clicks
         var spans = new List<(int From, int To)>();
         int segStart = -1, lastVoiced = -1;
-        for (int a = from; a + frame <= to; a += frame)
+        for (int frameStart = from; frameStart + frame <= to; frameStart += frame)
         {
-            bool isVoice = Rms(samples, a, a + frame) >= voice;
+            bool isVoice = Rms(samples, frameStart, frameStart + frame) >= voice;
             if (isVoice)
             {
                 // A pause longer than the end-of-utterance gap closes the current utterance.
-                if (segStart >= 0 && (a - lastVoiced) / frame > gapFrames)
+                if (segStart >= 0 && (frameStart - lastVoiced) / frame > gapFrames)
                 {
                     spans.Add((segStart, lastVoiced + frame));
                     segStart = -1;
                 }
-                if (segStart < 0) segStart = a;
-                lastVoiced = a;
+                if (segStart < 0) segStart = frameStart;
+                lastVoiced = frameStart;
             }
         }
         // Closes an utterance still open at the end of the span.
@@ -430,14 +430,14 @@ public static class RecordingTranscriber
             return;
         }
         var channelWords = perChannel.Select(lines => Words(string.Join(" ", lines.Select(l => l.Text)))).ToList();
-        bool z0hasText = channelWords[0].Count > 0;
-        bool z1hasText = channelWords[1].Count > 0;
+        bool channel0HasText = channelWords[0].Count > 0;
+        bool channel1HasText = channelWords[1].Count > 0;
         int testerIndex;
         // When exactly one channel has text, that channel is taken as the IVR and the silent one
         // as the tester.
-        if (z0hasText != z1hasText)
+        if (channel0HasText != channel1HasText)
         {
-            testerIndex = z0hasText ? 1 : 0; // only the IVR channel produced text
+            testerIndex = channel0HasText ? 1 : 0; // only the IVR channel produced text
         }
         else
         {
