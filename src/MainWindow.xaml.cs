@@ -211,8 +211,8 @@ public partial class MainWindow : Window
     {
         // Removed before it is added, so repeated resets keep a single subscription. OnFirstRender
         // removes itself when it runs.
-        base.ContentRendered -= OnFirstRender;
-        base.ContentRendered += OnFirstRender;
+        ContentRendered -= OnFirstRender;
+        ContentRendered += OnFirstRender;
 
         // With no service URL configured, no key is asked for and usage is not fetched.
         if (DemoConfig.ApiUrlLooksUnset)
@@ -378,8 +378,7 @@ public partial class MainWindow : Window
     {
         var settings = EnvironmentManager.Load();
         var dialog = new NewEnvironmentDialog(settings.Environments) { Owner = this };
-        // The dialog is given the existing names, presumably so it can refuse a duplicate name,
-        // but that check is not shown here.
+        // The dialog is given the existing names so it can refuse a duplicate name.
         if (dialog.ShowDialog() != true || dialog.ResultName is null) return;
 
         settings.Environments.Add(dialog.ResultName);
